@@ -12,7 +12,6 @@ namespace VelmeNo
             Application.EnableVisualStyles();
             // Must run before the first window is created, or this call throws.
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
         }
     }
 }

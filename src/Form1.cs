@@ -260,7 +260,7 @@ public class Form1 : Form
             File.Copy(lgp, tempLGP);
             Thread.Sleep(1000);
             var startInfo = new ProcessStartInfo(unlgp);
-            startInfo.ArgumentList.Add(tempLGP);
+            startInfo.Arguments = "\"" + tempLGP + "\"";
             var process = Process.Start(startInfo);
             process.WaitForExit();
             if (process.ExitCode != 0)
@@ -474,6 +474,7 @@ public class Form1 : Form
         // Form1
         // 
         AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
+        Font = new System.Drawing.Font("Segoe UI", 9F);
         AutoScaleMode = AutoScaleMode.Font;
         ClientSize = new System.Drawing.Size(334, 111);
         Controls.Add(buttonInstall);
