@@ -2,7 +2,6 @@
 // new LGP archive. It leaves the lookup table zeroed; unlgp reads the table of contents alone.
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 internal static class Program
@@ -11,7 +10,7 @@ internal static class Program
     {
         try
         {
-            var files = Directory.GetFiles(args[0]).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            var files = Directory.GetFiles(args[0]);
             using (var writer = new BinaryWriter(File.Create(args[1])))
             {
                 writer.Write(Encoding.ASCII.GetBytes("\0\0SQUARESOFT"));
