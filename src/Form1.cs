@@ -85,7 +85,7 @@ public class Form1 : Form
             return;
         }
 
-        // Only InstallFailedNotice unlocks these again.
+        // Only a failure unlocks these again.
         buttonBrowse.Enabled = false;
         buttonInstall.Enabled = false;
         textBoxPath.ReadOnly = true;
@@ -102,6 +102,9 @@ public class Form1 : Form
         catch (Exception err)
         {
             MessageBox.Show(@"Failed to create install directory: " + err.Message, @"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            buttonBrowse.Enabled = true;
+            buttonInstall.Enabled = true;
+            textBoxPath.ReadOnly = false;
             return;
         }
 
@@ -261,7 +264,7 @@ public class Form1 : Form
             Thread.Sleep(1000);
             var startInfo = new ProcessStartInfo(unlgp);
             startInfo.Arguments = "\"" + tempLGP + "\"";
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
@@ -307,6 +310,8 @@ public class Form1 : Form
         catch (Exception e)
         {
             MessageBox.Show(e.Message, @"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // Restores the directory so later relative paths and the temp cleanup still work.
+            Directory.SetCurrentDirectory(workingDirectory);
             return false;
         }
 
@@ -361,6 +366,8 @@ public class Form1 : Form
         catch (Exception e)
         {
             MessageBox.Show(e.Message, @"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // Restores the directory so later relative paths and the temp cleanup still work.
+            Directory.SetCurrentDirectory(workingDirectory);
             return false;
         }
 
@@ -378,7 +385,7 @@ public class Form1 : Form
             Directory.SetCurrentDirectory(tempDirectory);
             Thread.Sleep(1000);
             // Paths are relative to tempDirectory, for example "flevel flevel.lgp".
-            var process = Process.Start(lgp, archiveName + " " + archiveName + ".lgp");
+            using var process = Process.Start(lgp, archiveName + " " + archiveName + ".lgp");
             process.WaitForExit();
             if (process.ExitCode != 0)
             {

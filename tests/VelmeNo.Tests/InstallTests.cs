@@ -90,6 +90,8 @@ public class InstallTests : IDisposable
         Assert.True(form.Named["buttonBrowse"].Enabled);
         Assert.True(form.Named["buttonInstall"].Enabled);
         Assert.False(((TextBox)form.Named["textBoxPath"]).ReadOnly);
+        // Left inside <temp>\velmeno, it would stop Windows from deleting that folder when Install is clicked again.
+        Assert.Equal(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'), Directory.GetCurrentDirectory());
     }
 
     // Runs Form1 as Program does, fills the path box and clicks Install as Browse... leaves them, and
