@@ -440,7 +440,7 @@ public class Form1 : Form
         // 
         // textBoxPath
         // 
-        textBoxPath.Anchor = (AnchorStyles)(System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+        textBoxPath.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
         textBoxPath.Location = new System.Drawing.Point(12, 27);
         textBoxPath.Name = "textBoxPath";
         textBoxPath.Size = new System.Drawing.Size(229, 23);
@@ -448,7 +448,7 @@ public class Form1 : Form
         // 
         // buttonBrowse
         // 
-        buttonBrowse.Anchor = (AnchorStyles)(System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
+        buttonBrowse.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
         buttonBrowse.Location = new System.Drawing.Point(247, 26);
         buttonBrowse.Name = "buttonBrowse";
         buttonBrowse.Size = new System.Drawing.Size(75, 23);
@@ -468,7 +468,7 @@ public class Form1 : Form
         // 
         // buttonInstall
         // 
-        buttonInstall.Anchor = (AnchorStyles)(System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right);
+        buttonInstall.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
         buttonInstall.Enabled = false;
         buttonInstall.Location = new System.Drawing.Point(12, 76);
         buttonInstall.Name = "buttonInstall";
