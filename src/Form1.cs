@@ -111,68 +111,68 @@ public class Form1 : Form
         // Each step runs off the UI thread and stops the install on failure. Files already
         // replaced in the game folder stay replaced. All archives are unpacked before any is
         // changed, and all are changed before any is repacked.
-        var anySuccess = await Task.Run(() => ReplaceFile(kernelPath, Resources.KERNEL));
-        if (!anySuccess)
+        var succeeded = await Task.Run(() => ReplaceFile(kernelPath, Resources.KERNEL));
+        if (!succeeded)
         {
             InstallFailedNotice("KERNEL.BIN");
             return;
         }
-        anySuccess = await Task.Run(() => ReplaceFile(scenePath, Resources.scene));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => ReplaceFile(scenePath, Resources.scene));
+        if (!succeeded)
         {
             InstallFailedNotice("scene.bin");
             return;
         }
-        anySuccess = await Task.Run(() => UnpackLGP(charLGPPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => UnpackLGP(charLGPPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("char.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => UnpackLGP(flevelPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => UnpackLGP(flevelPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("flevel.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => UnpackLGP(menuPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => UnpackLGP(menuPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("menu_us.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => AddFileToArchive(lgpToolsPath, "char", "zaib.a", Resources.ZAIB));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => AddFileToArchive(lgpToolsPath, "char", "zaib.a", Resources.ZAIB));
+        if (!succeeded)
         {
             InstallFailedNotice("char.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => CopyFromArchive(lgpToolsPath, "flevel", Resources.flevel));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => CopyFromArchive(lgpToolsPath, "flevel", Resources.flevel));
+        if (!succeeded)
         {
             InstallFailedNotice("flevel.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => AddFileToArchive(lgpToolsPath, "menu_us", "buster.tex", Resources.buster));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => AddFileToArchive(lgpToolsPath, "menu_us", "buster.tex", Resources.buster));
+        if (!succeeded)
         {
             InstallFailedNotice("menu_us.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => RepackLGP(charLGPPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => RepackLGP(charLGPPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("char.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => RepackLGP(flevelPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => RepackLGP(flevelPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("flevel.lgp");
             return;
         }
-        anySuccess = await Task.Run(() => RepackLGP(menuPath, lgpToolsPath));
-        if (!anySuccess)
+        succeeded = await Task.Run(() => RepackLGP(menuPath, lgpToolsPath));
+        if (!succeeded)
         {
             InstallFailedNotice("menu_us.lgp");
             return;
